@@ -113,7 +113,7 @@ namespace GeorgianArmorSet
         /// Reads a flat array of 16 in row-major order, so a[4] becomes m[1,0].
         /// </summary>
         public static Matrix4x4 Mat(float[]a){var m=new Matrix4x4();for(int r=0;r<4;r++)for(int c=0;c<4;c++)m[r,c]=a[r*4+c];return m;}
-        public static Material MaterialFor(string name,bool black)
+        public static Material MaterialFor(string name,bool black=false)
         {
             // The black and normal variants are cached under separate keys, such as "Wool" and
             // "Wool_black".
