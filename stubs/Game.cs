@@ -147,7 +147,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { Material, Helmet, Chest, Legs, Shoulder, OneHandedWeapon }
+        public enum ItemType { Material, Helmet, Chest, Legs, Shoulder }
         public SharedData m_shared = new();
         public int m_quality = 1;
         public float m_durability;

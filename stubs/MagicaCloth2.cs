@@ -11,7 +11,7 @@ namespace MagicaCloth2
     public enum VertexAttribute { Move, Fixed }
     public class ColliderComponent : MonoBehaviour { }
     public class CurveSerializeData { public float value; public void SetValue(float v) => value = v; }
-    public class CullingSettings { public enum CameraCullingMode { Off, Reset } public CameraCullingMode cameraCullingMode; }
+    public class CullingSettings { public enum CameraCullingMode { Off } public CameraCullingMode cameraCullingMode; }
     public class ColliderCollisionConstraint { public enum Mode { None, Point } public Mode mode; public List<ColliderComponent> colliderList = new(); }
     public class TriangleBendingSettings { public float stiffness; }
     public class AngleRestorationSettings { public bool useAngleRestoration; public CurveSerializeData stiffness = new(); }
@@ -33,7 +33,7 @@ namespace MagicaCloth2
         public ColliderCollisionConstraint colliderCollisionConstraint = new();
     }
     public class ClothSerializeData2 { public List<VertexAttribute[]> vertexAttributeList = new(); }
-    public class ClothProcess { public enum ClothType { MeshCloth, BoneCloth } public BuildResult Result; }
+    public class ClothProcess { public enum ClothType { MeshCloth } public BuildResult Result; }
     public class BuildResult { readonly string information; public BuildResult(string information) => this.information = information; public string GetResultInformation() => information; }
 
     public class MagicaCloth : MonoBehaviour
@@ -41,7 +41,7 @@ namespace MagicaCloth2
         public ClothSerializeData SerializeData = new();
         readonly ClothSerializeData2 serializeData2 = new();
         public ClothProcess Process = new();
-        public bool autoBuild = true;
+        bool autoBuild = true;
         public event Action<MagicaCloth, bool> OnBuildComplete;
         public ClothSerializeData2 GetSerializeData2() => serializeData2;
         public void DisableAutoBuild() => autoBuild = false;

@@ -292,7 +292,7 @@ namespace UnityEngine
     public class DefaultExecutionOrder : Attribute { public readonly int order; public DefaultExecutionOrder(int order) => this.order = order; }
     public enum PrimitiveType { Cube }
     public enum TextureFormat { RGBA32 }
-    public enum FilterMode { Point, Bilinear }
+    public enum FilterMode { Point }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum CollisionDetectionMode { Discrete, Continuous }
 }
@@ -300,5 +300,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null, Vulkan }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum IndexFormat { UInt32 }
 }
