@@ -114,13 +114,13 @@ public class Attack
 {
     Humanoid m_character;
     ItemDrop.ItemData m_weapon;
-    public float m_attackRange = 2;
+    float m_attackRange = 2;
     public bool Start(Humanoid character, ItemDrop.ItemData weapon) { m_character = character; m_weapon = weapon; DoMeleeAttack(); return true; }
-    void DoMeleeAttack() => Hit(m_attackRange);
-    void DoAreaAttack() => Hit(m_attackRange * 2);
-    void Hit(float range)
+    void DoMeleeAttack() => Hit();
+    void DoAreaAttack() => Hit();
+    void Hit()
     {
-        foreach (var target in Character.All.Where(c => c != m_character && System.Numerics.Vector3.Distance(c.transform.position, m_character.transform.position) <= range).ToArray())
+        foreach (var target in Character.All.Where(c => c != m_character && System.Numerics.Vector3.Distance(c.transform.position, m_character.transform.position) <= m_attackRange).ToArray())
             target.Damage(new HitData { m_damage = m_weapon.m_shared.m_damage, m_skill = m_weapon.m_shared.m_skillType, m_attacker = m_character.GetComponent<ZNetView>().GetZDO().m_uid });
     }
 }
