@@ -1,9 +1,5 @@
-using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using MagicaCloth2;
 using UnityEngine;
 

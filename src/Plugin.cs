@@ -5,18 +5,12 @@ using Jotunn.Utils;
 using HarmonyLib;
 using BepInEx;
 using Newtonsoft.Json;
-using MagicaCloth2;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Rendering;
-using static ItemDrop.ItemData.SharedData;
-using static MessageHud;
-using ObjectDB = global::ObjectDB;
 
 namespace GeorgianArmorSet
 {

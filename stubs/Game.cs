@@ -199,7 +199,6 @@ public class ObjectDB
     public static readonly List<Recipe> m_recipes = new();
     public static readonly List<StatusEffect> m_StatusEffects = new();
 }
-public class MessageHud { }
 
 public class VisEquipment : MonoBehaviour
 {
