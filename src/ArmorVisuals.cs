@@ -61,7 +61,7 @@ namespace GeorgianArmorSet
                 model = target;
                 // Item index 1 picks the black variant of the chest texture.
                 if (Plugin.Slots.TryGetValue(active[0], out int itemIndex)) vis.m_bodyModel.material.SetTexture("_ChestTex", Plugin.Texture((itemIndex == 1 ? "Black_" : "") + "Burgundy_Chest_" + sex + ".png"));
-                if (active[1] != 0) vis.m_bodyModel.material.SetTexture("_LegsTex", Plugin.Texture(@"Georgian_Legs_" + sex + ".png"));
+                if (active[1] != 0) vis.m_bodyModel.material.SetTexture("_LegsTex", Plugin.Texture("Georgian_Legs_" + sex + ".png"));
             }
             catch (System.Exception ex)
             {
@@ -72,7 +72,7 @@ namespace GeorgianArmorSet
 
         private GameObject Build(VisEquipment vis, string sex, int item)
         {
-            GameObject root = new GameObject(@"SGC armor visual " + Plugin.Ids[item]);
+            GameObject root = new GameObject("SGC armor visual " + Plugin.Ids[item]);
             root.transform.SetParent(vis.m_bodyModel.transform, false);
             // The inverse of the renderer-to-player matrix puts the root in player space under the
             // body model.
@@ -129,7 +129,7 @@ namespace GeorgianArmorSet
                 MagicaCloth cloth = capeVisual.gameObject.AddComponent<MagicaCloth>();
                 // Auto build is disabled so the settings below are all applied before BuildAndRun.
                 cloth.DisableAutoBuild();
-                MagicaCloth2.ClothSerializeData data = cloth.SerializeData;
+                ClothSerializeData data = cloth.SerializeData;
                 data.clothType = ClothProcess.ClothType.MeshCloth;
                 data.cullingSettings.cameraCullingMode = CullingSettings.CameraCullingMode.Off;
                 data.sourceRenderers.Add(capeVisual);
@@ -150,15 +150,15 @@ namespace GeorgianArmorSet
                 data.colliderCollisionConstraint.mode = ColliderCollisionConstraint.Mode.Point;
                 // A pin value of 1 fixes the vertex to the skin; any other value lets it simulate.
                 cloth.GetSerializeData2().vertexAttributeList.Add(part.pins.Select(p => p == 1 ? VertexAttribute.Fixed : VertexAttribute.Move).ToArray());
-                cloth.OnBuildComplete += (c, ok) => Plugin.Log(@"NABADI_CLOTH_BUILD " + sex + " success=" + ok + " result=" + c.Process.Result.GetResultInformation());
+                cloth.OnBuildComplete += (c, ok) => Plugin.Log("NABADI_CLOTH_BUILD " + sex + " success=" + ok + " result=" + c.Process.Result.GetResultInformation());
                 PlayerClothWindShelter shelter = capeVisual.gameObject.AddComponent<PlayerClothWindShelter>();
                 Player player = vis.GetComponentInParent<Player>();
                 if (player) shelter.SetPlayer(player);
                 bool accepted = cloth.BuildAndRun();
-                Plugin.Log(@"NABADI_CLOTH_REQUEST " + sex + " accepted=" + accepted + " colliders=" + vis.m_clothColliders.Count);
+                Plugin.Log("NABADI_CLOTH_REQUEST " + sex + " accepted=" + accepted + " colliders=" + vis.m_clothColliders.Count);
             }
             Plugin.ProtectLOD(root);
-            Plugin.Log(@"ARMOR_VISUAL " + Plugin.Ids[item] + " " + sex);
+            Plugin.Log("ARMOR_VISUAL " + Plugin.Ids[item] + " " + sex);
             return root;
         }
 

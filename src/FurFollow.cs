@@ -26,7 +26,7 @@ namespace GeorgianArmorSet
             // weights and an offset along the triangle normal.
             vertices = new Vector3[map.Length / 6];
             inner = Instantiate(source.sharedMesh);
-            inner.name = @"Nabadi inner lining";
+            inner.name = "Nabadi inner lining";
             // Reversing each triangle's winding makes the copy face inward as a lining.
             for (int s = 0; s < inner.subMeshCount; s++)
             {
@@ -39,7 +39,7 @@ namespace GeorgianArmorSet
                 }
                 inner.SetTriangles(triangles, s);
             }
-            GameObject lining = new GameObject(@"Nabadi inner lining");
+            GameObject lining = new GameObject("Nabadi inner lining");
             lining.layer = source.gameObject.layer;
             lining.transform.SetParent(transform, false);
             lining.AddComponent<MeshFilter>().sharedMesh = inner;

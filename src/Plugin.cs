@@ -60,11 +60,10 @@ namespace GeorgianArmorSet
                     // Hides the cloned base meshes but keeps particle effects running.
                     foreach(var renderer in prefab.GetComponentsInChildren<Renderer>(true))if(!(renderer is ParticleSystemRenderer))renderer.enabled=false;
                     MountainGuardian.Configure(item,p);
-                    var armor=shared.m_armorMaterial;
                     // Only chest and legs (index 0 to 2) get a copied armor material, so the
                     // shared base material is left untouched. Index 1 loads
                     // "Black_Burgundy_Chest_Male.png", index 0 "Burgundy_Chest_Male.png".
-                    if(p<3){shared.m_armorMaterial=new Material(armor);shared.m_armorMaterial.SetTexture(p==2?"_LegsTex":"_ChestTex",Texture(p==2?"Georgian_Legs_Male.png":(p==1?"Black_":"")+"Burgundy_Chest_Male.png"));}
+                    if(p<3){shared.m_armorMaterial=new Material(shared.m_armorMaterial);shared.m_armorMaterial.SetTexture(p==2?"_LegsTex":"_ChestTex",Texture(p==2?"Georgian_Legs_Male.png":(p==1?"Black_":"")+"Burgundy_Chest_Male.png"));}
                     DroppedItems.Build(prefab,p);var sprite=DroppedItems.Icon(p);
                     // The helmet icon also becomes the set-bonus icon when the base item has a set
                     // status effect.
