@@ -70,9 +70,9 @@ namespace GeorgianArmorSet
             }
         }
 
-        private GameObject Build(VisEquipment vis, string sex, int item)
+        private GameObject Build(VisEquipment vis, string sex, int index)
         {
-            GameObject root = new GameObject("SGC armor visual " + Plugin.Ids[item]);
+            GameObject root = new GameObject("SGC armor visual " + Plugin.Ids[index]);
             root.transform.SetParent(vis.m_bodyModel.transform, false);
             // The inverse of the renderer-to-player matrix puts the root in player space under the
             // body model.
@@ -81,28 +81,28 @@ namespace GeorgianArmorSet
             root.transform.localRotation = m.rotation;
             root.transform.localScale = m.lossyScale;
             // Indices 0 and 1 are both chest; 4 and above are cape.
-            string kind = item < 2 ? "chest" : item == 2 ? "legs" : item == 3 ? "helmet" : "cape";
+            string kind = index < 2 ? "chest" : index == 2 ? "legs" : index == 3 ? "helmet" : "cape";
             // Maps the stored bone names onto this body's bones in the same order; First throws
             // when a name is absent, which trips the failed flag in Refresh.
             Transform[] bones = Plugin.Data.boneNames.Select(n => vis.m_bodyModel.bones.First(b => b.name == n)).ToArray();
             SkinnedMeshRenderer capeVisual = null;
-            Part part = null;
+            Part capePart = null;
             Part fur = null;
             // The cape build also takes the sex's fur part, which is not rendered skinned but
             // follows the cape below.
-            foreach (Part current in Plugin.Data.parts.Where(p => p.sex == sex && (p.kind == kind || (item == 4 && p.kind == "fur"))))
+            foreach (Part current in Plugin.Data.parts.Where(p => p.sex == sex && (p.kind == kind || (index == 4 && p.kind == "fur"))))
             {
                 if (current.kind == "fur")
                 {
                     fur = current;
                     continue;
                 }
-                GameObject loaded = new GameObject(current.name);
-                loaded.layer = vis.m_bodyModel.gameObject.layer;
-                loaded.transform.SetParent(root.transform, false);
-                SkinnedMeshRenderer renderer = loaded.AddComponent<SkinnedMeshRenderer>();
+                GameObject piece = new GameObject(current.name);
+                piece.layer = vis.m_bodyModel.gameObject.layer;
+                piece.transform.SetParent(root.transform, false);
+                SkinnedMeshRenderer renderer = piece.AddComponent<SkinnedMeshRenderer>();
                 renderer.sharedMesh = Plugin.MeshFor(current);
-                renderer.sharedMaterials = current.materials.Select(n => Plugin.MaterialFor(n, item == 1)).ToArray();
+                renderer.sharedMaterials = current.materials.Select(n => Plugin.MaterialFor(n, index == 1)).ToArray();
                 renderer.bones = bones;
                 renderer.rootBone = vis.m_bodyModel.rootBone;
                 renderer.updateWhenOffscreen = true;
@@ -112,7 +112,7 @@ namespace GeorgianArmorSet
                 if (current.kind == "cape")
                 {
                     capeVisual = renderer;
-                    part = current;
+                    capePart = current;
                 }
             }
             if (capeVisual && fur != null)
@@ -149,7 +149,7 @@ namespace GeorgianArmorSet
                 data.colliderCollisionConstraint.colliderList.AddRange(vis.m_clothColliders);
                 data.colliderCollisionConstraint.mode = ColliderCollisionConstraint.Mode.Point;
                 // A pin value of 1 fixes the vertex to the skin; any other value lets it simulate.
-                cloth.GetSerializeData2().vertexAttributeList.Add(part.pins.Select(p => p == 1 ? VertexAttribute.Fixed : VertexAttribute.Move).ToArray());
+                cloth.GetSerializeData2().vertexAttributeList.Add(capePart.pins.Select(p => p == 1 ? VertexAttribute.Fixed : VertexAttribute.Move).ToArray());
                 cloth.OnBuildComplete += (c, ok) => Plugin.Log("NABADI_CLOTH_BUILD " + sex + " success=" + ok + " result=" + c.Process.Result.GetResultInformation());
                 PlayerClothWindShelter shelter = capeVisual.gameObject.AddComponent<PlayerClothWindShelter>();
                 Player player = vis.GetComponentInParent<Player>();
@@ -158,7 +158,7 @@ namespace GeorgianArmorSet
                 Plugin.Log("NABADI_CLOTH_REQUEST " + sex + " accepted=" + accepted + " colliders=" + vis.m_clothColliders.Count);
             }
             Plugin.ProtectLOD(root);
-            Plugin.Log("ARMOR_VISUAL " + Plugin.Ids[item] + " " + sex);
+            Plugin.Log("ARMOR_VISUAL " + Plugin.Ids[index] + " " + sex);
             return root;
         }
 

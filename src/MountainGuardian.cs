@@ -20,8 +20,8 @@ public static class MountainGuardian
         "Mountain Guardian Nabadi"
     };
     /// <summary>
-    /// There is one entry per quality 1 to 4, indexed through Q. These values replace GetArmor for
-    /// every piece except the cape.
+    /// There is one entry per quality 1 to 4, indexed through QualityIndex. These values replace
+    /// GetArmor for every piece except the cape.
     /// </summary>
     public static readonly int[] Armor = {24, 26, 32, 38};
     public static readonly int[] CapeArmor = {4, 5, 8, 12};
@@ -48,7 +48,7 @@ public static class MountainGuardian
     /// Quality is clamped to 1..4 and made zero-based, for example quality 7 gives 3 and quality 0
     /// gives 0.
     /// </summary>
-    public static int Q(int quality) => Mathf.Clamp(quality, 1, 4) - 1;
+    public static int QualityIndex(int quality) => Mathf.Clamp(quality, 1, 4) - 1;
 
     public static ItemDrop.ItemData Equipped(Humanoid h, string field)
     {
@@ -141,7 +141,7 @@ public static class MountainGuardian
 
     [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetArmor), new[] { typeof(int), typeof(float) })]
     class ArmorPatch { static bool Prefix(ItemDrop.ItemData __instance, int __0, ref float __result)
-    { int i = Index(__instance); if (i < 0) return true; __result = (i == 4 ? CapeArmor : Armor)[Q(__0)]; return false; } }
+    { int i = Index(__instance); if (i < 0) return true; __result = (i == 4 ? CapeArmor : Armor)[QualityIndex(__0)]; return false; } }
 
     [HarmonyPatch(typeof(Player), nameof(Player.GetEquipmentEitrRegenModifier))]
     class RegenPatch { static void Postfix(Player __instance, ref float __result)
@@ -150,7 +150,7 @@ public static class MountainGuardian
         foreach (var field in new[] { "m_helmetItem", "m_chestItem", "m_legItem" })
         {
             var item = Equipped(__instance, field); int i = Index(item);
-            if (i >= 0) __result += Regen[i][Q(item.m_quality)];
+            if (i >= 0) __result += Regen[i][QualityIndex(item.m_quality)];
         }
     } }
 
@@ -159,5 +159,5 @@ public static class MountainGuardian
     { int i = Index(item); if (i < 0) return;
     // The percentage is regeneration times 100, for example .35 shows as "+35%". The cape (index
     // 4) shows no line.
-    if (i < 4) __result += "\nEitr regeneration: <color=orange>+" + (Regen[i][Q(qualityLevel)] * 100).ToString("0") + "%</color>"; } }
+    if (i < 4) __result += "\nEitr regeneration: <color=orange>+" + (Regen[i][QualityIndex(qualityLevel)] * 100).ToString("0") + "%</color>"; } }
 }

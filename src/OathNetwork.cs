@@ -27,7 +27,7 @@ namespace GeorgianArmorSet
         /// Ties one swing token to an Attack without keeping the Attack alive.
         /// </summary>
         static readonly ConditionalWeakTable<Attack,Swing> swings=new ConditionalWeakTable<Attack,Swing>();
-        static readonly MethodInfo damage=AccessTools.Method(typeof(Character),"RPC_Damage");
+        static readonly MethodInfo rpcDamage=AccessTools.Method(typeof(Character),"RPC_Damage");
         static ZNetView View(Character c)=>Traverse.Create(c).Field("m_nview").GetValue<ZNetView>();
         public void Setup(Character c,ZNetView v){character=c;view=v;player=c as Player;v.Register<ZPackage>(HitRpc,ReceiveHit);v.Register<int>(RefundRpc,ReceiveRefund);}
         public static bool MeleeSkill(Skills.SkillType skill)=>new[]{"Swords","Knives","Clubs","Polearms","Spears","Axes","Unarmed","Pickaxes"}.Contains(skill.ToString());
@@ -69,7 +69,7 @@ namespace GeorgianArmorSet
             receipt=trusted?entry:null;
             // Restores the previous receipt even when RPC_Damage throws, which keeps nested calls
             // correct.
-            try{damage.Invoke(character,new object[]{sender,hit});}finally{receipt=previous;}
+            try{rpcDamage.Invoke(character,new object[]{sender,hit});}finally{receipt=previous;}
             if(entry.damaged&&attackerView&&attackerView.IsValid())attackerView.InvokeRPC(RefundRpc,token);
         }
         void ReceiveRefund(long sender,int token)
