@@ -9,7 +9,7 @@ namespace GeorgianArmorSet
         public string[] boneNames;
         public string[] linearTextures;
         /// <summary>
-        /// Presumably a flattened 4x4 matrix like bindPoses, row-major with 16 floats.
+        /// A flattened 4x4 matrix like bindPoses, row-major with 16 floats, read by Plugin.Mat.
         /// </summary>
         public float[] rendererToPlayer;
         public float[][] bindPoses;
